@@ -151,6 +151,7 @@ namespace ArcadeHoe
             KeyResetHeight = Config.Bind("Controls", "ResetHeightKey", KeyCode.J, "Key to reset locked height to current aim height (default: 'J')");
             DefaultRadius = Config.Bind("Settings", "DefaultRadius", 6.0f, "Default leveling radius in meters");
             SmoothEdges = Config.Bind("Settings", "SmoothEdges", true, "Automatically smooth edges of leveled pads to blend into natural terrain");
+            ArcadeHoeController.RadiusIndex = Array.IndexOf(ArcadeHoeController.RadiusPresets, ArcadeHoeController.RadiusPresets.OrderBy(r => Mathf.Abs(r - DefaultRadius.Value)).First());
 
             _harmony = new Harmony(PluginGuid);
             // Picks up every [HarmonyPatch] class in this assembly, including the terrain patches.

@@ -8,8 +8,8 @@ namespace ArcadeHoe
         // Preset radius options
         public static readonly float[] RadiusPresets = { 2.5f, 4f, 6f, 8f, 12f, 16f, 20f, 25f };
         /// <summary>
-        /// Starts on the third preset, 6m; must stay within 0..RadiusPresets.Length-1 for the
-        /// bounds checks in Update.
+        /// Starts on the preset nearest the DefaultRadius setting (6m, the third, by default); must
+        /// stay within 0..RadiusPresets.Length-1 for the bounds checks in Update.
         /// </summary>
         public static int RadiusIndex = 2; 
         

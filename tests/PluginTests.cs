@@ -1,3 +1,5 @@
+using System.IO;
+using BepInEx;
 using UnityEngine;
 using Xunit;
 
@@ -34,6 +36,27 @@ namespace ArcadeHoe.Tests
             Assert.True(ArcadeHoeItem.IsArcadeHoe(arcadeHoe.GetComponent<ItemDrop>().m_itemData));
             Assert.False(ArcadeHoeItem.IsArcadeHoe(hoe.GetComponent<ItemDrop>().m_itemData));
             Assert.Null(menu.GetItemPrefab(ArcadeHoeItem.PrefabName));
+        }
+
+        [Fact]
+        public void TheRadiusStartsOnThePresetNearestTheConfiguredDefault()
+        {
+            string config = Path.Combine(Paths.ConfigPath, ArcadeHoePlugin.PluginGuid + ".cfg");
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllText(config, "[Settings]\nDefaultRadius = 11\n");
+            try
+            {
+                Object.Destroy(_game.Host.Plugin.gameObject);
+                _game.Host.LoadPlugin();
+                Assert.Equal(12f, ArcadeHoeController.CurrentRadius);
+            }
+            finally
+            {
+                File.Delete(config);
+                Object.Destroy(_game.Host.Plugin.gameObject);
+                _game.Host.LoadPlugin();
+            }
+            Assert.Equal(6f, ArcadeHoeController.CurrentRadius);
         }
 
         [Fact]
