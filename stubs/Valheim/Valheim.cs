@@ -12,6 +12,8 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
+#pragma warning disable CS0169, CS0414 // fields that the plug-in reads through reflection
+
 public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
