@@ -6,15 +6,9 @@ using Xunit;
 namespace ArcadeHoe.Tests
 {
     [Collection("Game")]
-    public class ControlTests
+    public class ControlTests : GameTest
     {
-        private readonly Game _game;
-
-        public ControlTests(Game game)
-        {
-            _game = game;
-            game.Reset();
-        }
+        public ControlTests(Game game) : base(game) { }
 
         [Fact]
         public void KeysAndShiftOrAltWithTheWheelStepThePresetsAndTheCirclesFollow()

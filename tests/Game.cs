@@ -44,4 +44,16 @@ namespace ArcadeHoe.Tests
 
         public string Frame(string line) => Output(() => Host.Frame(line));
     }
+
+    /// <summary>Each test starts from Game.Reset.</summary>
+    public abstract class GameTest
+    {
+        protected readonly Game _game;
+
+        protected GameTest(Game game)
+        {
+            _game = game;
+            game.Reset();
+        }
+    }
 }

@@ -5,15 +5,9 @@ using Xunit;
 namespace ArcadeHoe.Tests
 {
     [Collection("Game")]
-    public class GameFixTests
+    public class GameFixTests : GameTest
     {
-        private readonly Game _game;
-
-        public GameFixTests(Game game)
-        {
-            _game = game;
-            game.Reset();
-        }
+        public GameFixTests(Game game) : base(game) { }
 
         [Fact]
         public void TheToolCostsNoStaminaAndKeepsItsDurabilityWhileOtherToolsPay()

@@ -6,15 +6,9 @@ using Xunit;
 namespace ArcadeHoe.Tests
 {
     [Collection("Game")]
-    public class PluginTests
+    public class PluginTests : GameTest
     {
-        private readonly Game _game;
-
-        public PluginTests(Game game)
-        {
-            _game = game;
-            game.Reset();
-        }
+        public PluginTests(Game game) : base(game) { }
 
         [Fact]
         public void ObjectDBAndZNetSceneFindOneArcadeHoeByNameOnceTheGamesHoeIsThere()

@@ -7,15 +7,9 @@ using Xunit;
 namespace ArcadeHoe.Tests
 {
     [Collection("Game")]
-    public class TerrainTests
+    public class TerrainTests : GameTest
     {
-        private readonly Game _game;
-
-        public TerrainTests(Game game)
-        {
-            _game = game;
-            game.Reset();
-        }
+        public TerrainTests(Game game) : base(game) { }
 
         private static void Lock(float height)
         {
