@@ -576,8 +576,9 @@ namespace ArcadeHoe
                     float ld = (levelDelta != null && index < levelDelta.Length) ? levelDelta[index] : 0f;
                     float sd = (smoothDelta != null && index < smoothDelta.Length) ? smoothDelta[index] : 0f;
 
-                    // Vertices with no delta keep whatever value heights already holds. The others
-                    // become base + level + smooth, kept within 50 of the base.
+                    // Vertices with no delta keep whatever value heights and levelOnlyHeights already
+                    // hold. The others become base + level + smooth, and base + level for the
+                    // level-only output, kept within 50 of the base.
                     if (ld != 0f || sd != 0f)
                     {
                         float baseH = baseHeights[index];
@@ -585,6 +586,7 @@ namespace ArcadeHoe
                         // Clamp height change relative to base height
                         newHeight = Mathf.Clamp(newHeight, baseH - 50f, baseH + 50f);
                         heights[index] = newHeight;
+                        if (levelOnlyHeights != null) levelOnlyHeights[index] = Mathf.Clamp(baseH + ld, baseH - 50f, baseH + 50f);
                     }
                 }
             }

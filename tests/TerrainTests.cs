@@ -92,6 +92,7 @@ namespace ArcadeHoe.Tests
                     Assert.Equal(inside ? 1.25f : before[z * width + x], host.Ground.m_heights[z * width + x], 4);
                 }
             }
+            Assert.Equal(1.25f, host.Ground.m_levelOnlyHeights[centre], 4);
 
             Lock(80f);
             _game.Frame("level");

@@ -293,6 +293,8 @@ public class Heightmap : MonoBehaviour
     /// <summary>The ground as the world made it, and as it is now: (m_width + 1)² vertices, row by row.</summary>
     public float[] m_baseHeights;
     public List<float> m_heights;
+    /// <summary>The ground with only the leveling laid on the world's, as the terrain compiler last wrote it.</summary>
+    public float[] m_levelOnlyHeights;
 
     private void Awake()
     {
@@ -369,7 +371,8 @@ public class TerrainComp : MonoBehaviour
             LevelTerrain(pos, op.m_settings.m_levelRadius, false);
         }
         var heights = new List<float>(m_hmap.m_baseHeights);
-        ApplyToHeightmap(null, heights, m_hmap.m_baseHeights, null, m_hmap);
+        m_hmap.m_levelOnlyHeights = (float[])m_hmap.m_baseHeights.Clone();
+        ApplyToHeightmap(null, heights, m_hmap.m_baseHeights, m_hmap.m_levelOnlyHeights, m_hmap);
         m_hmap.m_heights = heights;
     }
 
@@ -379,6 +382,10 @@ public class TerrainComp : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ApplyToHeightmap(Texture2D clearedMask, List<float> heights, float[] baseHeights, float[] levelOnlyHeights, Heightmap hm)
     {
-        for (int i = 0; i < heights.Count; i++) heights[i] = baseHeights[i] + m_levelDelta[i] + m_smoothDelta[i];
+        for (int i = 0; i < heights.Count; i++)
+        {
+            heights[i] = baseHeights[i] + m_levelDelta[i] + m_smoothDelta[i];
+            levelOnlyHeights[i] = baseHeights[i] + m_levelDelta[i];
+        }
     }
 }
