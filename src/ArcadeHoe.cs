@@ -211,8 +211,7 @@ namespace ArcadeHoe
             {
                 if (character.GetInventory() != null && __instance.m_itemData != null)
                 {
-                    bool success = character.GetInventory().AddItem(__instance.m_itemData);
-                    if (success)
+                    if (character.GetInventory().AddItem(__instance.m_itemData))
                     {
                         character.ShowPickupMessage(__instance.m_itemData, __instance.m_itemData.m_stack);
                         UnityEngine.Object.Destroy(__instance.gameObject);
@@ -681,7 +680,7 @@ namespace ArcadeHoe
             }
             else
             {
-                GUILayout.Label($"<color=#aaaaaa>FOLLOW FEET</color>", _statusValStyle);
+                GUILayout.Label("<color=#aaaaaa>FOLLOW FEET</color>", _statusValStyle);
             }
             GUILayout.Label("<color=#e2b24b>[ H ]</color>", _statusLabelStyle, GUILayout.Width(80f));
             GUILayout.EndHorizontal();
