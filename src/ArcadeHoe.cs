@@ -486,32 +486,32 @@ namespace ArcadeHoe
                 Heightmap hm = ReflectionExtensions.HMapRef.Invoke(__instance);
                 if (hm == null) return true;
 
-                hm.WorldToVertex(worldPos, out int num, out int num2);
-                Vector3 vector = worldPos - __instance.transform.position;
-                float num3 = radius / hm.m_scale;
-                int num4 = Mathf.CeilToInt(num3);
+                hm.WorldToVertex(worldPos, out int centerX, out int centerY);
+                Vector3 localPos = worldPos - __instance.transform.position;
+                float vertexRadius = radius / hm.m_scale;
+                int vertexReach = Mathf.CeilToInt(vertexRadius);
                 
                 // Vertex rows are one longer than the stored width. The delta arrays are read
                 // row-major as i * tcWidth + j, with i the row.
                 int tcWidth = ReflectionExtensions.TCWidthRef.Invoke(__instance) + 1;
 
-                Vector2 a = new Vector2((float)num, (float)num2);
+                Vector2 center = new Vector2(centerX, centerY);
                 float[] smoothDelta = ReflectionExtensions.SmoothDeltaRef.Invoke(__instance);
                 float[] levelDelta = ReflectionExtensions.LevelDeltaRef.Invoke(__instance);
                 bool[] modifiedHeight = ReflectionExtensions.ModifiedHeightRef.Invoke(__instance);
 
-                for (int i = num2 - num4; i <= num2 + num4; i++)
+                for (int i = centerY - vertexReach; i <= centerY + vertexReach; i++)
                 {
-                    for (int j = num - num4; j <= num + num4; j++)
+                    for (int j = centerX - vertexReach; j <= centerX + vertexReach; j++)
                     {
-                        if (square || Vector2.Distance(a, new Vector2((float)j, (float)i)) <= num3)
+                        if (square || Vector2.Distance(center, new Vector2(j, i)) <= vertexRadius)
                         {
                             if (j >= 0 && i >= 0 && j < tcWidth && i < tcWidth)
                             {
                                 float height = hm.GetHeight(j, i);
                                 // The target height is worldPos relative to the component's
                                 // transform. toMove is how far this vertex must go to reach it.
-                                float toMove = vector.y - height;
+                                float toMove = localPos.y - height;
 
                                 int index = i * tcWidth + j;
                                 if (smoothDelta != null && index < smoothDelta.Length)
