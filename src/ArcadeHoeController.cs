@@ -37,12 +37,12 @@ namespace ArcadeHoe
             var player = Player.m_localPlayer;
             if (player == null || !IsHoldingArcadeHoe()) return;
 
-            // 1. Check Radius In shortcut key input (Supports Equals, Plus, KeypadPlus, RightBracket)
-            bool keyInUp = Input.GetKeyDown(ArcadeHoePlugin.KeyRadiusIncrease.Value) ||
-                           Input.GetKeyDown(KeyCode.Equals) || 
-                           Input.GetKeyDown(KeyCode.Plus) || 
-                           Input.GetKeyDown(KeyCode.KeypadPlus) || 
-                           Input.GetKeyDown(KeyCode.RightBracket);
+            // Radius increase keys: the configured one, Equals, Plus, KeypadPlus and RightBracket
+            bool upKey = Input.GetKeyDown(ArcadeHoePlugin.KeyRadiusIncrease.Value) ||
+                         Input.GetKeyDown(KeyCode.Equals) || 
+                         Input.GetKeyDown(KeyCode.Plus) || 
+                         Input.GetKeyDown(KeyCode.KeypadPlus) || 
+                         Input.GetKeyDown(KeyCode.RightBracket);
             // Plain scroll is left alone; only Alt or Shift plus scroll changes the radius.
             bool modifierForScroll = (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt) || Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift));
             // The 0.1 dead zone ignores tiny scroll deltas, so small wheel jitter does not step
@@ -50,7 +50,7 @@ namespace ArcadeHoe
             bool scrollUp = modifierForScroll && Input.mouseScrollDelta.y > 0.1f;
 
             // Key and scroll in one frame still move only one step, since this is a single branch.
-            if (keyInUp || scrollUp)
+            if (upKey || scrollUp)
             {
                 if (RadiusIndex < RadiusPresets.Length - 1)
                 {
@@ -66,16 +66,16 @@ namespace ArcadeHoe
                 }
             }
 
-            // 2. Check Radius Out shortcut key input (Supports Minus, KeypadMinus, LeftBracket)
-            bool keyOutDown = Input.GetKeyDown(ArcadeHoePlugin.KeyRadiusDecrease.Value) || 
-                              Input.GetKeyDown(KeyCode.Minus) || 
-                              Input.GetKeyDown(KeyCode.KeypadMinus) || 
-                              Input.GetKeyDown(KeyCode.LeftBracket);
+            // Radius decrease keys: the configured one, Minus, KeypadMinus and LeftBracket
+            bool downKey = Input.GetKeyDown(ArcadeHoePlugin.KeyRadiusDecrease.Value) || 
+                           Input.GetKeyDown(KeyCode.Minus) || 
+                           Input.GetKeyDown(KeyCode.KeypadMinus) || 
+                           Input.GetKeyDown(KeyCode.LeftBracket);
             // Runs after the increase block, so up and down pressed in one frame step up then back
             // down.
             bool scrollDown = modifierForScroll && Input.mouseScrollDelta.y < -0.1f;
 
-            if (keyOutDown || scrollDown)
+            if (downKey || scrollDown)
             {
                 if (RadiusIndex > 0)
                 {
@@ -89,7 +89,7 @@ namespace ArcadeHoe
                 }
             }
 
-            // 3. Toggle Height Lock vs Terrain Following Mode
+            // Toggle Height Lock vs Terrain Following Mode
             if (Input.GetKeyDown(ArcadeHoePlugin.KeyToggleHeightLock.Value))
             {
                 IsHeightLocked = !IsHeightLocked;
@@ -106,7 +106,7 @@ namespace ArcadeHoe
                 }
             }
 
-            // 4. Reset Action: lock to the current aim height
+            // Reset action: lock to the current aim height
             if (Input.GetKeyDown(ArcadeHoePlugin.KeyResetHeight.Value))
             {
                 // Unlike the toggle, this always leaves the lock on and re-reads the height even
@@ -122,7 +122,7 @@ namespace ArcadeHoe
         {
             if (player == null) return;
 
-            // A. Update placement ghost
+            // Update placement ghost
             var ghost = ReflectionExtensions.PlacementGhostRef(player);
             if (ghost != null)
             {
@@ -130,7 +130,7 @@ namespace ArcadeHoe
                 ArcadeHoeTerrainPatches.ApplyRadiusToCircleProjectors(ghost, CurrentRadius);
             }
 
-            // B. Update placement marker
+            // Update placement marker
             var marker = ReflectionExtensions.PlacementMarkerRef(player);
             if (marker != null)
             {
